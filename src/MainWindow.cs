@@ -122,6 +122,7 @@ namespace Ralrimex.Setup
             if (tip != _lastTip)
             {
                 _lastTip = tip;
+                TipText.Text = SetupModel.Tips[tip];
                 TipDots.ItemsSource = SetupModel.Tips.Select((_, i) => i == tip ? "on" : "").ToList();
             }
 

@@ -358,9 +358,9 @@ public sealed class SetupApp : BootstrapperApplication, IInstallHost
                 {
                     m.IdentityFound = s != null;
                     m.IdentityState = s == null ? "none" : HubLocal.S(s, "state").ToLowerInvariant();
-                    m.IdentityBranch = HubLocal.S(s, "branchName");
+                    m.IdentityBranch = HubLocal.S(s, "activatedBranch");
                     m.IdentityHubId = HubLocal.S(s, "hubId");
-                    m.IdentityLastSync = Since(HubLocal.S(s, "lastSyncAt"));
+                    m.IdentityLastSync = Since(HubLocal.S(s, "lastSuccessfulSync"));
                     m.IdentityRunning = s != null && s.TryGetValue("running", out var running) && running is true;
                 });
             }
