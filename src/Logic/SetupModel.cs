@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -151,9 +152,9 @@ namespace Ralrimex.Setup.Logic
             UninstallMode ? UninstallSteps : InstallSteps.Where(s => s.Title != "Eşleme" || Pairs).ToArray();
 
         public string[] StepTitles => Steps.Select(s => s.Title).ToArray();
-        public int StepIndex => System.Array.FindIndex(Steps, s => s.Pages.Contains(Page));
+        public int StepIndex => Array.FindIndex(Steps, s => s.Pages.Contains(Page));
         /// <summary>The work step when the work failed, else -1.</summary>
-        public int FailedStep => Success == false ? System.Array.FindIndex(Steps, s => s.Pages.Contains("progress")) : -1;
+        public int FailedStep => Success == false ? Array.FindIndex(Steps, s => s.Pages.Contains("progress")) : -1;
 
         public static readonly string[] Tips =
         {
