@@ -52,8 +52,9 @@ namespace Ralrimex.Cloud
             var req = ctx.Request;
             var path = req.Url.AbsolutePath.Trim('/');
             var body = req.HasEntityBody ? new StreamReader(req.InputStream, Encoding.UTF8).ReadToEnd() : "";
-            Dictionary<string, object> In() => Json.Deserialize<Dictionary<string, object>>(body) ?? new Dictionary<string, object>();
-            string S(string key) => In().TryGetValue(key, out var v) ? Convert.ToString(v) ?? "" : "";
+            // Parsed on first use only: the approval page posts a form, not JSON.
+            var input = new Lazy<Dictionary<string, object>>(() => Json.Deserialize<Dictionary<string, object>>(body) ?? new Dictionary<string, object>());
+            string S(string key) => input.Value.TryGetValue(key, out var v) ? Convert.ToString(v) ?? "" : "";
 
             if (req.HttpMethod == "GET" && path == "api/releases/latest") Latest(ctx, req.QueryString["component"]);
             else if (req.HttpMethod == "GET" && path.StartsWith("indir/"))
@@ -81,7 +82,8 @@ namespace Ralrimex.Cloud
             }
             else if (req.HttpMethod == "POST" && path == "api/pairing/device/poll")
             {
-                var device = Devices.Values.FirstOrDefault(d => d.DeviceCode == S("deviceCode"));
+                var deviceCode = S("deviceCode");
+                var device = Devices.Values.FirstOrDefault(d => d.DeviceCode == deviceCode);
                 if (device.DeviceCode == null) Reply(ctx, 404, Error("Cihaz kodu bilinmiyor."));
                 else Reply(ctx, 200, Json.Serialize(new { state = device.Branch == null ? "waiting" : "approved", branch = device.Branch }));
             }
