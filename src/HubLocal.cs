@@ -40,16 +40,16 @@ namespace Ralrimex.Setup
                 {
                     var psi = new ProcessStartInfo(exe, "pairing status --json") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
                     using var p = Process.Start(psi);
-                    // Stdout is read to the end before waiting, so the child cannot block on a
-                    // full output pipe.
-                    string output = p.StandardOutput.ReadToEnd();
+                    // Stdout is read in the background while waiting, so the child cannot block on a
+                    // full output pipe, and a child that hangs with its output open is still killed.
+                    var output = p.StandardOutput.ReadToEndAsync();
                     if (!p.WaitForExit(15000)) { p.Kill(); log("hub status: timed out"); }   // never wedge the setup console on a hung child
                     else if (p.ExitCode == 0)
                     {
                         string json = null;
                         // The last line starting with "{" wins, and any other output lines are
                         // skipped.
-                        foreach (var raw in output.Split('\n')) { string l = raw.Trim(); if (l.StartsWith("{", StringComparison.Ordinal)) json = l; }
+                        foreach (var raw in output.Result.Split('\n')) { string l = raw.Trim(); if (l.StartsWith("{", StringComparison.Ordinal)) json = l; }
                         if (json != null)
                         {
                             var dto = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);

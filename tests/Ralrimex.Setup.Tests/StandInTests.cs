@@ -36,6 +36,23 @@ namespace Ralrimex.Setup.Tests
         }
 
         [Fact]
+        public void StatusGivesUpOnAHubCliThatHangs()
+        {
+            var dir = Path.Combine(_s.Folder, "hung");
+            Directory.CreateDirectory(dir);
+            var exe = Path.Combine(dir, "Ralrimex.Hub.exe");
+            File.WriteAllText(exe, "#!/bin/sh\nexec sleep 40\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Ralrimex\Hub")) key.SetValue("InstallDir", dir);
+            try
+            {
+                HubLocal.Status(_log.Add);
+                Assert.Contains("hub status: timed out", _log);
+            }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Ralrimex\Hub"); }
+        }
+
+        [Fact]
         public void StatusFallsBackToTheDeskThenToNothing()
         {
             using (_s.Hub())
