@@ -87,13 +87,13 @@ namespace Ralrimex.Setup
         }
 
         // Start a new pairing code, poll its state, or submit a code.
-        public static Dictionary<string, object> StartPairing() => Post("http://127.0.0.1:7071/desk/api/pairing/start", "{}");
-        public static Dictionary<string, object> Poll() => Post("http://127.0.0.1:7071/desk/api/pairing/poll", "{}");
+        public static Dictionary<string, object> StartPairing() => Post(Desk + "/start", "{}");
+        public static Dictionary<string, object> Poll() => Post(Desk + "/poll", "{}");
 
         public static Dictionary<string, object> SubmitCode(string code)
         {
             string json = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new Dictionary<string, string> { ["code"] = code });
-            return Post("http://127.0.0.1:7071/desk/api/pairing/code", json);
+            return Post(Desk + "/code", json);
         }
 
         private static Dictionary<string, object> Post(string url, string json)
