@@ -78,7 +78,7 @@ namespace Ralrimex.Setup
             TipText.BeginAnimation(OpacityProperty, fade);
         }
 
-        private static readonly (string, string, string)[] Slides =
+        private static readonly (string Icon, string Title, string Text)[] Slides =
         {
             ("Icon.LayoutGrid", "Kafenizin tamamı tek ekranda",
              "Masalar, oturumlar, siparişler ve kasa Ralrimex'de bir arada. İnternet kesilse bile Hub şubede çalışmaya devam eder."),
@@ -108,9 +108,9 @@ namespace Ralrimex.Setup
             var slide = Slides[Math.Max(0, Math.Min(Slides.Length - 1, _model.Slide))];
             // The slide index is clamped to the three entries. The icon key must exist as a
             // Geometry resource, or FindResource throws.
-            SlideIcon.Data = (Geometry)FindResource(slide.Item1);
-            SlideTitle.Text = slide.Item2;
-            SlideText.Text = slide.Item3;
+            SlideIcon.Data = (Geometry)FindResource(slide.Icon);
+            SlideTitle.Text = slide.Title;
+            SlideText.Text = slide.Text;
             // There are three fixed dots, matching the three slides.
             foreach (var (dot, i) in new[] { (Dot0, 0), (Dot1, 1), (Dot2, 2) })
                 dot.Tag = i == _model.Slide ? "on" : "";
